@@ -57,7 +57,7 @@ class Choreo
     }
     public static float Beat(float t)
     {
-        float p = Mod(t, 2f);
+        float p = Mod(t, BAR);
         return Env(p) + 0.6f * Env(p - 1f);
     }
 
