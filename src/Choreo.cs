@@ -98,7 +98,7 @@ class Choreo
         float len = sceneLen;
         double cycle = t / len;
         scene = (int)Math.Floor(cycle) % 3;
-        local = (float)(t - Math.Floor(cycle) * (double)len);
+        local = (float)(t - Math.Floor(cycle) * len);
         blend = (local > len - TRANS) ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
     }
 
@@ -139,7 +139,7 @@ class Choreo
     static int ClockCell(V3 g)
     {
         float R = (float)Math.Sqrt(g.X * g.X + g.Y * g.Y);
-        float face = (float)Math.Min(Math.Min(Math.Min(Math.Abs(R - 0.86f) - 0.12f,
+        float face = Math.Min(Math.Min(Math.Min(Math.Abs(R - 0.86f) - 0.12f,
                      Seg(g.X, g.Y, 0, 0, 0, 0.62f) - 0.13f),
                      Seg(g.X, g.Y, 0, 0, 0.42f * Sin(-0.5), 0.42f * Cos(-0.5)) - 0.10f),
                      R - 0.13f);
@@ -177,8 +177,8 @@ class Choreo
                 int slot = L * tper + i;
                 float raw = Mod(i * dzw + phase * U + Hash(L, 5) * span, span) - span / 2f;
                 float par = raw * 1.8f + L * 1.3f + t * 0.10f;
-                float yn = yb + 0.070f * Sin((float)par) + 0.025f * Sin(raw * 3.7f - L);
-                float slope = 0.126f * Cos((float)par);
+                float yn = yb + 0.070f * Sin(par) + 0.025f * Sin(raw * 3.7f - L);
+                float slope = 0.126f * Cos(par);
                 float breath = Sin(t * 1.1 + slot * 0.9);
                 V3 st = new V3(raw, yn + 0.018f * breath, zroll);
                 float hd = Beat(t - (st - curs).Len * 0.5f);
@@ -190,7 +190,7 @@ class Choreo
                 // tilt further.
                 Q facing = Q.Axis(new V3(0, 0, 1), (float)Math.Atan(slope) * (Pointed(kd) ? 1f : 0.5f)
                                                  + (Pointed(kd) ? 0.35f * sgn : 0f))
-                         * Q.Axis(new V3(1, 0, 0), 0.25f * Sin((float)par) * sgn + 0.08f * Cos(t * 0.37 + slot) - 0.10f * hd)
+                         * Q.Axis(new V3(1, 0, 0), 0.25f * Sin(par) * sgn + 0.08f * Cos(t * 0.37 + slot) - 0.10f * hd)
                          * head;
                 dst[slot].P = st;
                 dst[slot].R = facing;
