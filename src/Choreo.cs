@@ -151,10 +151,10 @@ class Choreo
     int SceneLanes(bool toB, float t)
     {
         float aspect = Aspect;
-        float pitch = 0.26f * dens, dz = 0.33f * dens;
+        float pitch = 0.26f * dens, dx = 0.33f * dens;
         int lanes = (int)Math.Ceiling(2.3f / pitch) + 1;
         float span = 2f * aspect + 0.9f;
-        int tper = (int)Math.Ceiling(span / dz);
+        int tper = (int)Math.Ceiling(span / dx);
         int n = lanes * tper;
         Ensure(n);
         Pose[] dst = toB ? b : a;
@@ -169,13 +169,13 @@ class Choreo
             float yb = -1.15f + L * pitch;
             float sgn = (L % 2 == 0) ? 1f : -1f;
             float U = (0.10f + 0.05f * Hash(L, 3)) * sgn;           // travel (globe radii/s)
-            float dzw = span / tper;
+            float dxw = span / tper;
             // Per-lane depth offset.
             float zroll = 0.12f * Sin(L * 2.1) - 0.04f;
             for (int i = 0; i < tper; i++)
             {
                 int slot = L * tper + i;
-                float raw = Mod(i * dzw + phase * U + Hash(L, 5) * span, span) - span / 2f;
+                float raw = Mod(i * dxw + phase * U + Hash(L, 5) * span, span) - span / 2f;
                 float par = raw * 1.8f + L * 1.3f + t * 0.10f;
                 float yn = yb + 0.070f * Sin(par) + 0.025f * Sin(raw * 3.7f - L);
                 float slope = 0.126f * Cos(par);
@@ -221,23 +221,23 @@ class Choreo
         dst[1].Glow = 0.5f + beat;
         dst[1].Calm = 1f;
         const float BP = 7.2f;                     // burst period in seconds
-        for (int b1 = 0; b1 < 6; b1++)
+        for (int burst = 0; burst < 6; burst++)
         {
-            float pt = t + b1 * BP / 6f;           // six staggered bursts, never synchronized
+            float pt = t + burst * BP / 6f;        // six staggered bursts, never synchronized
             int cyc = (int)Math.Floor(pt / BP);
             float lt = pt - cyc * BP;
             float u = lt / BP;
-            int bs = cyc * 13 + b1 * 7;
+            int bs = cyc * 13 + burst * 7;
             V3 center = new V3((Hash(bs, 3) * 2 - 1) * (aspect - 0.35f),
                                -0.25f + 0.85f * Hash(bs, 4), -0.3f + 0.4f * Hash(bs, 5));
             float vel = 0.55f + 0.35f * Hash(bs, 6);
             float grow = 1f - (float)Math.Exp(-lt * 2.2f);
             float dip = 0.035f * lt * lt;
             float env = Smooth(lt / 0.25f) * (1f - Smooth((u - 0.72f) / 0.28f));
-            float a = (float)Math.Exp(-lt * 2.5f);
+            float flash = (float)Math.Exp(-lt * 2.5f);
             for (int k = 0; k < 22; k++)
             {
-                int slot = 2 + b1 * 22 + k;
+                int slot = 2 + burst * 22 + k;
                 float th = (k + 0.5f * Hash(bs, 8)) / 22f * 6.28318f;
                 float v = vel * (0.75f + 0.35f * Hash(slot + bs, 9));
                 V3 dir = new V3(Cos(th), Sin(th) * 0.9f, 0.35f * Sin(th * 3f + bs));
@@ -248,7 +248,7 @@ class Choreo
                 if (Pointed(kd)) dst[slot].R = Q.Axis(new V3(0, 0, 1), (float)Math.Atan2(vv.Y, vv.X)) * NoseX(kd);
                 else dst[slot].R = Q.Axis(new V3(0, 0, 1), 0.3f * Sin(th + lt)) * Q.Axis(new V3(0, 1, 0), 0.6f * Sin(lt * 0.8 + k));
                 dst[slot].S = 0.105f / dens * env * (0.9f + 0.2f * Hash(slot, 9));
-                dst[slot].Glow = 2f * a + 0.5f * Beat(t);
+                dst[slot].Glow = 2f * flash + 0.5f * Beat(t);
                 dst[slot].Calm = Pointed(kd) ? 0.8f : 0.5f;
             }
         }
@@ -316,11 +316,11 @@ class Choreo
             bool face = bi == 1, fret = bi == 0 && Hash(s, 61) > 0.86f;   // rare amber on the outer ring
             float hd = Beat(t - P.Len * 0.6f);
             float hx = (P.X + aspect) / (2f * aspect);
-            float b1 = Sin(hx * 6 - t * 1.1 + P.Y * 1.7);                  // steady rolling breath — the cloth's part
+            float breath = Sin(hx * 6 - t * 1.1 + P.Y * 1.7);              // steady rolling breath — the cloth's part
             float twL = Cos(hx * 6 - t * 1.1 + P.Y * 1.7);
             float fire = fret ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(s, 12) * 40f), 4) : 0f;
             Pose cloth = new Pose();
-            cloth.P = P + new V3(0, 0.02f * b1, (face ? 0.12f : 0f) + 0.08f * b1 + 0.05f * hd);
+            cloth.P = P + new V3(0, 0.02f * breath, (face ? 0.12f : 0f) + 0.08f * breath + 0.05f * hd);
             cloth.R = Q.Axis(new V3(0, 1, 0), -0.30f * twL)
                     * Q.Axis(new V3(1, 0, 0), 0.10f * Sin(t * 0.5 + s));
             cloth.S = 0.105f / dens * (face ? 1.04f + 0.08f * hd : 0.92f + 0.12f * fire);
@@ -341,10 +341,10 @@ class Choreo
             V3 T = td.Norm;
             V3 N1 = V3.Cross(T, new V3(0, 0, 1)).Norm;
             V3 B = V3.Cross(T, N1);
-            int slot = s % 3;
-            if (slot < 2)                         // two of every three orbit the ribbon tightly
+            int strand = s % 3;
+            if (strand < 2)                       // two of every three orbit the ribbon tightly
             {
-                float o = th * 6f + t * 0.8f + slot * 3.14159f;
+                float o = th * 6f + t * 0.8f + strand * 3.14159f;
                 gp = gp + (N1 * Cos(o) + B * Sin(o)) * (0.18f - 0.15f * m);
             }
             Pose rib = new Pose();
@@ -357,9 +357,9 @@ class Choreo
                           * Q.Axis(new V3(0, 1, 0), 0.4f * Sin(th * 2 + t * 0.4))
                           * Q.Axis(new V3(1, 0, 0), 0.15f * Sin(t * 0.5 + s));
             }
-            rib.S = (slot < 2 ? 0.12f : 0.105f) * (1f - 0.28f * m) / dens;
+            rib.S = (strand < 2 ? 0.12f : 0.105f) * (1f - 0.28f * m) / dens;
             // sparkle travels with the ribbon: a bright spark runs along it
-            rib.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4f - t * 1.6 + slot), 4);
+            rib.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4f - t * 1.6 + strand), 4);
             rib.A = rib.Tint = 0f;
             float bl;                              // staggered hold/release envelope
             if (c < 2.5f) bl = 0f;
